@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Bank2Excel {
+
+    public partial class App : Application {
+    }
+}
