@@ -36,7 +36,7 @@ namespace Bank2Excel
         /// </summary>
         private static readonly IReadOnlyList<IBankStatementExtractor> Extractors = new IBankStatementExtractor[]
         {
-            new BanorteAccountStatementExtractor(),
+            new BanorteExtractor(),
             new BanorteCreditCardExtractor(),
             new BbvaCheckingAccountStatementExtractor(),
             new HsbcCreditCardStatementExtractor(),

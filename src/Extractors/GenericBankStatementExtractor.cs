@@ -788,7 +788,7 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
 
         IBankStatementExtractor? extractor = inferredBank switch
         {
-            "Banorte" when inferredStatementType == StatementType.AccountStatement => new BanorteAccountStatementExtractor(),
+            "Banorte" when inferredStatementType == StatementType.AccountStatement => new BanorteExtractor(),
             "Banorte" when inferredStatementType == StatementType.CreditCardStatement => new BanorteCreditCardExtractor(),
             "HSBC" when inferredStatementType == StatementType.CreditCardStatement => new HsbcCreditCardStatementExtractor(),
             "BBVA" when inferredStatementType == StatementType.AccountStatement => new BbvaCheckingAccountStatementExtractor(),
@@ -810,7 +810,7 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
     {
         IBankStatementExtractor[] candidates =
         [
-            new BanorteAccountStatementExtractor(),
+            new BanorteExtractor(),
             new BanorteCreditCardExtractor(),
             new HsbcCreditCardStatementExtractor(),
             new BbvaCheckingAccountStatementExtractor(),

@@ -6,7 +6,7 @@ using UglyToad.PdfPig.Content;
 
 namespace Bank2Excel.Extractors;
 
-public sealed class HsbcCreditCardStatementExtractor : PlaceholderStatementExtractorBase
+public sealed class HsbcCreditCardStatementExtractor : PdfStatementExtractorBase
 {
     public override BankType BankType => BankType.Hsbc;
     public override StatementType StatementType => StatementType.CreditCardStatement;
