@@ -5,6 +5,52 @@ namespace Bank2Excel.Tests;
 public class BanorteTests
 {
     [Fact]
+    public void AccountStatementGivesOneSheetPerAccountAcrossPages()
+    {
+        var columns = new double[] { 40, 110, 380, 470 };
+        var pdf = StatementPdf.Write(columns,
+            new[]
+            {
+                "BANORTE",
+                "ESTADO DE CUENTA",
+                "\tCUENTA ENLACE PERSONAL 0123456789",
+                "FECHA\tDESCRIPCIÓN\tMONTO\tSALDO",
+                "01-ENE-24\tSALDO ANTERIOR\t\t5,000.00",
+                "03-ENE-24\tDEPOSITO EN EFECTIVO\t3,000.00\t8,000.00",
+                "\tINVERSION ENLACE PERSONAL 9876543210",
+                "FECHA\tDESCRIPCIÓN\tMONTO\tSALDO",
+                "01-ENE-24\tSALDO ANTERIOR\t\t10,000.00",
+                "05-ENE-24\tRETIRO CAJERO\t1,000.00\t9,000.00",
+            },
+            new[]
+            {
+                "\tCUENTA ENLACE PERSONAL 0123456789",
+                "FECHA\tDESCRIPCIÓN\tMONTO\tSALDO",
+                "09-ENE-24\tPAGO DE SERVICIO\t1,500.00\t6,500.00",
+            });
+
+        using var workbook = StatementPdf.Convert(pdf);
+
+        Assert.Equal(new[] { "CUENTA ENLACE PERSONAL 01234567", "INVERSION ENLACE PERSONAL 98765" },
+            workbook.Worksheets.Select(sheet => sheet.Name));
+        var first = workbook.Worksheet(1);
+        Assert.Equal(4, first.LastRowUsed().RowNumber());
+        Assert.Equal("SALDO ANTERIOR", first.TransactionCell(0, "Description").GetString());
+        Assert.True(first.TransactionCell(0, "Debit").IsEmpty());
+        Assert.Equal("01-03-24", first.TransactionCell(1, "Date").GetString());
+        Assert.Equal("DEPOSITO EN EFECTIVO", first.TransactionCell(1, "Description").GetString());
+        Assert.Equal(3000.00, first.TransactionCell(1, "Credit").GetDouble());
+        Assert.Equal(8000.00, first.TransactionCell(1, "Balance").GetDouble());
+        Assert.Equal("PAGO DE SERVICIO", first.TransactionCell(2, "Description").GetString());
+        Assert.Equal(1500.00, first.TransactionCell(2, "Debit").GetDouble());
+        Assert.True(first.TransactionCell(2, "Credit").IsEmpty());
+        var second = workbook.Worksheet(2);
+        Assert.Equal("RETIRO CAJERO", second.TransactionCell(1, "Description").GetString());
+        Assert.Equal(1000.00, second.TransactionCell(1, "Debit").GetDouble());
+        Assert.Equal(9000.00, second.TransactionCell(1, "Balance").GetDouble());
+    }
+
+    [Fact]
     public void CreditCardStatementConvertsInstallmentsChargesAndPayments()
     {
         var pdf = StatementPdf.Write(new double[] { 40 }, new[]

@@ -32,4 +32,18 @@ public class FreeVersionUsageTrackerTests
         Assert.True(nextRun.CheckAllowance("/statements/enero.pdf").IsAllowed);
         Assert.False(nextRun.GetStatus().IsAllowed);
     }
+
+    [Fact]
+    public void CountStartsAgainOnTheNextDay()
+    {
+        var usageFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bank2Excel", "free-usage.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(usageFile)!);
+        var yesterday = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
+        File.WriteAllText(usageFile, $"{{\"Date\":\"{yesterday}\",\"Paths\":[\"/statements/enero.pdf\",\"/statements/febrero.pdf\"]}}");
+
+        var status = new FreeVersionUsageTracker().CheckAllowance("/statements/marzo.pdf");
+
+        Assert.True(status.IsAllowed);
+        Assert.Equal(2, status.RemainingCount);
+    }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using ClosedXML.Excel;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -38,6 +39,25 @@ internal static class StatementPdf
         }
 
         var path = Path.Combine(Directory.CreateTempSubdirectory("bank2excel").FullName, "estado.pdf");
+        File.WriteAllBytes(path, builder.Build());
+        return path;
+    }
+
+    /// <summary>
+    /// The same statement scanned: each page rendered by pdftoppm and written back as an image
+    /// only, with no text layer.
+    /// </summary>
+    public static string Scan(string pdfPath)
+    {
+        var folder = Path.GetDirectoryName(pdfPath)!;
+        using (var render = Process.Start("pdftoppm", new[] { "-png", "-r", "300", pdfPath, Path.Combine(folder, "scan") }))
+            render.WaitForExit();
+
+        var builder = new PdfDocumentBuilder();
+        foreach (var png in Directory.GetFiles(folder, "scan*.png").Order())
+            builder.AddPage(PageSize.Letter).AddPng(File.ReadAllBytes(png), new PdfRectangle(0, 0, 612, 792));
+
+        var path = Path.Combine(folder, "escaneado.pdf");
         File.WriteAllBytes(path, builder.Build());
         return path;
     }

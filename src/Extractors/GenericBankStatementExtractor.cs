@@ -489,7 +489,8 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
             return false;
         }
 
-        var moneyMatches = MoneyRegex.Matches(candidate.Text)
+        // Money tokens are read after the date token, so the date's day or year is never an amount.
+        var moneyMatches = MoneyRegex.Matches(candidate.Text[rawDate.Length..])
             .Select(match => match.Value)
             .ToList();
         if (moneyMatches.Count == 0)
