@@ -28,4 +28,14 @@ public class BankParserFactoryTests
 
         Assert.Equal("No se pudo detectar automáticamente un parser compatible para este estado de cuenta.", error.Message);
     }
+
+    [Fact]
+    public void FileThatIsNoPdfRaisesAnErrorInsteadOfAReader()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("bank2excel").FullName, "estado.pdf");
+        File.WriteAllText(path, "esto no es un PDF");
+
+        Assert.Throws<UglyToad.PdfPig.Core.PdfDocumentFormatException>(
+            () => BankParserFactory.Create(BankType.AutoDetect, StatementType.AutoDetect, path));
+    }
 }
