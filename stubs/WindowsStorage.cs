@@ -12,11 +12,7 @@ namespace Windows.Storage
         public string Path { get; }
 
         public static Task<StorageFile> GetFileFromPathAsync(string path)
-        {
-            if (!File.Exists(path))
-                throw new FileNotFoundException("No se encontró el archivo.", path);
-            return Task.FromResult(new StorageFile(System.IO.Path.GetFullPath(path)));
-        }
+            => Task.FromResult(new StorageFile(System.IO.Path.GetFullPath(path)));
     }
 }
 
