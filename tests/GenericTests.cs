@@ -9,14 +9,14 @@ public class GenericTests
     [InlineData(true)]
     public void AccountStatementOfAnotherBankTakesNoAmountFromTheDate(bool scanned)
     {
-        var pdf = StatementPdf.Write(new double[] { 40, 95, 330, 420 }, new[]
+        var pdf = StatementPdf.Write(new double[] { 40, 95, 300, 380, 460 }, new[]
         {
             "BANCO EJEMPLO",
             "ESTADO DE CUENTA",
             "PERIODO DEL 01/04/2024 AL 30/04/2024",
-            "FECHA\tDESCRIPCION\tIMPORTE\tSALDO",
-            "03/ABR\tDEPOSITO EN EFECTIVO\t$3,000.00\t$8,000.00",
-            "09/ABR\tCOMISION MANEJO DE CUENTA\t$150.00\t$7,850.00",
+            "FECHA\tDESCRIPCION\tCARGOS\tABONOS\tSALDO",
+            "03/ABR\tDEPOSITO EN EFECTIVO\t$0.00\t$3,000.00\t$8,000.00",
+            "09/ABR\tCOMISION MANEJO DE CUENTA\t$150.00\t\t$7,850.00",
             "TOTAL\t\t$150.00",
         });
         if (scanned)
@@ -28,11 +28,11 @@ public class GenericTests
         Assert.Equal("Generic Cuenta", sheet.Name);
         Assert.Equal(3, sheet.LastRowUsed().RowNumber());
         Assert.Equal("04-03-24", sheet.TransactionCell(0, "Date").GetString());
-        Assert.StartsWith("DEPOSITO EN EFECTIVO", sheet.TransactionCell(0, "Description").GetString());
+        Assert.Equal("DEPOSITO EN EFECTIVO", sheet.TransactionCell(0, "Description").GetString());
         Assert.Equal(3000.00, sheet.TransactionCell(0, "Credit").GetDouble());
         Assert.True(sheet.TransactionCell(0, "Debit").IsEmpty());
         Assert.Equal(8000.00, sheet.TransactionCell(0, "Balance").GetDouble());
-        Assert.StartsWith("COMISION MANEJO DE CUENTA", sheet.TransactionCell(1, "Description").GetString());
+        Assert.Equal("COMISION MANEJO DE CUENTA", sheet.TransactionCell(1, "Description").GetString());
         Assert.Equal(150.00, sheet.TransactionCell(1, "Debit").GetDouble());
         Assert.True(sheet.TransactionCell(1, "Credit").IsEmpty());
         Assert.Equal(7850.00, sheet.TransactionCell(1, "Balance").GetDouble());

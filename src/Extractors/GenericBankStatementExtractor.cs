@@ -501,10 +501,11 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
         // The description is cut after the date token taken from the first line, which is also the
         // start of the joined text, then every money-shaped substring is blanked out of it.
         var description = candidate.Text[rawDate.Length..].Trim();
-        foreach (var money in moneyMatches)
+        foreach (var money in moneyMatches.OrderByDescending(money => money.Length))
         {
             // Replace blanks every occurrence of a money string, so a number that also appears
-            // inside the description text is removed from it as well.
+            // inside the description text is removed from it as well. Longer strings go first, so
+            // a short one such as 0.00 does not cut a piece out of a longer one before it is blanked.
             description = description.Replace(money, " ", StringComparison.Ordinal);
         }
 
@@ -673,7 +674,7 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
         description = Regex.Replace(description, @"\s+", " ").Trim();
         // Strips column bars, currency signs and stray signs left at the ends once the amounts
         // were removed.
-        description = description.Trim('|', '$', '-', '+').Trim();
+        description = description.Trim('|', '$', '-', '+', ' ');
         description = Regex.Replace(description, @"\s+\|\s+", " ");
         return description;
     }
