@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
@@ -208,8 +209,8 @@ namespace Bank2Excel
         }
 
         /// <summary>
-        /// Returns null when the balance column is empty or no date is present; such rows do not
-        /// become transactions.
+        /// Returns null when the balance column is empty or not a number, or no date is present;
+        /// such rows do not become transactions.
         /// </summary>
         Transaction? ParseTransactionFromColumns(
             string dateText,
@@ -241,9 +242,13 @@ namespace Bank2Excel
                     .ToString("MM-dd-yy");
 
             // ---- Balance ----
-            var balance = decimal.Parse(
-                balanceText.Replace(",", "")
-            );
+            // Read with "." as the decimal point whatever the machine's culture.
+            if (!decimal.TryParse(
+                balanceText.Replace(",", ""),
+                NumberStyles.Number,
+                CultureInfo.InvariantCulture,
+                out var balance))
+                return null;
 
             // ---- Amount ----
             decimal? amount = null;
@@ -259,7 +264,8 @@ namespace Bank2Excel
                 if (m.Success)
                 {
                     amount = decimal.Parse(
-                        m.Value.Replace(",", "")
+                        m.Value.Replace(",", ""),
+                        CultureInfo.InvariantCulture
                     );
                 }
             }
@@ -720,9 +726,9 @@ namespace Bank2Excel
             // Keep first, remove others
             if (matches.Count > 1)
             {
-                // Each removal swaps a date for one space, so for 9-character tokens later match
-                // indexes stay correct.
-                for (int i = 1; i < matches.Count; i++)
+                // Each removal swaps a date for one space, so the dates are removed from the last
+                // back to the second and the earlier match indexes stay correct.
+                for (int i = matches.Count - 1; i >= 1; i--)
                 {
                     var m = matches[i];
                     text = text.Remove(m.Index, m.Length).Insert(m.Index, " ");
@@ -971,7 +977,7 @@ namespace Bank2Excel
                 if (raw.Length <= 10 &&
                     !Regex.IsMatch(raw, @"^0{4,}\.\d{2}$") &&
                     !raw.StartsWith("0000") &&
-                    decimal.TryParse(raw, out decimal val))
+                    decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal val))
                 {
                     filtered.Add(m);
                     values.Add(val);

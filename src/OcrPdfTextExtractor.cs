@@ -42,7 +42,7 @@ namespace Bank2Excel
             renderStream.Seek(0);
 
             var decoder = await BitmapDecoder.CreateAsync(renderStream);
-            var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
+            using var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
             var ocrResult = await engine.RecognizeAsync(softwareBitmap);
 
             return Util.Normalize(string.Join(" ", ocrResult.Lines.Select(x => x.Text?.Trim() ?? string.Empty)));
@@ -63,7 +63,7 @@ namespace Bank2Excel
                 renderStream.Seek(0);
 
                 var decoder = await BitmapDecoder.CreateAsync(renderStream);
-                var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
+                using var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
                 var ocrResult = await engine.RecognizeAsync(softwareBitmap);
 
                 foreach (var line in ocrResult.Lines)

@@ -22,10 +22,12 @@ namespace Windows.Graphics.Imaging
         public Task<SoftwareBitmap> GetSoftwareBitmapAsync() => Task.FromResult(new SoftwareBitmap(png));
     }
 
-    public sealed class SoftwareBitmap
+    public sealed class SoftwareBitmap : System.IDisposable
     {
         internal SoftwareBitmap(byte[] png) => Png = png;
 
         internal byte[] Png { get; }
+
+        public void Dispose() { }
     }
 }

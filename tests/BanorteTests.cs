@@ -17,6 +17,7 @@ public class BanorteTests
                 "FECHA\tDESCRIPCIÓN\tMONTO\tSALDO",
                 "01-ENE-24\tSALDO ANTERIOR\t\t5,000.00",
                 "03-ENE-24\tDEPOSITO EN EFECTIVO\t3,000.00\t8,000.00",
+                "04-ENE-24\tCARGO DOMICILIADO\t250.00\tPENDIENTE",
                 "\tINVERSION ENLACE PERSONAL 9876543210",
                 "FECHA\tDESCRIPCIÓN\tMONTO\tSALDO",
                 "01-ENE-24\tSALDO ANTERIOR\t\t10,000.00",
@@ -29,7 +30,11 @@ public class BanorteTests
                 "09-ENE-24\tPAGO DE SERVICIO\t1,500.00\t6,500.00",
             });
 
+        // A culture with comma decimals, as on a machine set to Spanish (Spain), reads the same amounts.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
         using var workbook = StatementPdf.Convert(pdf);
+        System.Globalization.CultureInfo.CurrentCulture = culture;
 
         Assert.Equal(new[] { "CUENTA ENLACE PERSONAL 01234567", "INVERSION ENLACE PERSONAL 98765" },
             workbook.Worksheets.Select(sheet => sheet.Name));

@@ -293,6 +293,10 @@ public sealed class BbvaCheckingAccountStatementExtractor : PdfStatementExtracto
 
     private static bool LooksLikeCredit(string description)
     {
+        // A sent transfer (SPEI ENVIADO, TRANSFERENCIA ENVIADA) leaves the account.
+        if (description.Contains("ENVIAD", StringComparison.OrdinalIgnoreCase))
+            return false;
+
         return description.Contains("ABONO", StringComparison.OrdinalIgnoreCase)
             || description.Contains("DEPOSITO", StringComparison.OrdinalIgnoreCase)
             || description.Contains("RECIBIDO", StringComparison.OrdinalIgnoreCase)
@@ -341,12 +345,12 @@ public sealed class BbvaCheckingAccountStatementExtractor : PdfStatementExtracto
 
     private static string NormalizeOcrText(string text)
     {
+        // A lone IA word is OCR's reading of LA; IA at the end of a word such as REFERENCIA stays.
         return Regex.Replace(
-                text.ToUpperInvariant()
+                Regex.Replace(text.ToUpperInvariant(), @"\bIA ", "LA ")
                     .Replace('Ö', 'O')
                     .Replace('Ó', 'O')
                     .Replace('Å', 'A')
-                    .Replace("IA ", "LA ", StringComparison.Ordinal)
                     .Replace("OI/", "01/", StringComparison.Ordinal)
                     .Replace("| O |", "| 0 |", StringComparison.Ordinal),
                 @"\s+",

@@ -13,14 +13,14 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     private static readonly Regex CreditCardRegularRegex = new(
-        @"^(?<operation>\d{2}(?:[-/ ][A-Z0-9]{2,3})(?:[-/ ]\d{4})?)\s+(?<posting>\d{2}(?:[-/ ][A-Z0-9]{2,3})(?:[-/ ]\d{4})?)\s+(?<description>.+?)\s+(?<amount>[+-]?\$?[\d,\.\s]+)$",
+        @"^(?<operation>\d{2}(?:[-/ ][A-Z0-9]{2,3})(?:[-/ ]\d{4})?)\s+(?<posting>\d{2}(?:[-/ ][A-Z0-9]{2,3})(?:[-/ ]\d{4})?)\s+(?<description>.+?)\s+(?<amount>[+-]?\$?[\d,\.]+)$",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     private static readonly Regex AccountDateRegex = new(
         @"^(?<date>\d{2}(?:[-/][A-Z]{3}[-/]\d{4}|/[A-Z]{3}|[- ][A-Z]{3}[- ]\d{4}))\b",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
-    private static readonly Regex MoneyRegex = new(@"\d[\d,\.\s]*\d", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex MoneyRegex = new(@"\d[\d,\.]*\d", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Dictionary<string, int> MonthMap = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -660,6 +660,12 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
 
     private static bool LooksLikeCredit(string description)
     {
+        // A sent transfer (SPEI ENVIADO, TRANSFERENCIA ENVIADA) leaves the account.
+        if (description.Contains("ENVIAD", StringComparison.OrdinalIgnoreCase))
+        {
+            return false;
+        }
+
         return description.Contains("PAGO", StringComparison.OrdinalIgnoreCase)
             || description.Contains("ABONO", StringComparison.OrdinalIgnoreCase)
             || description.Contains("DEPOSITO", StringComparison.OrdinalIgnoreCase)
@@ -867,7 +873,7 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
                 int.Parse(match.Groups["day"].Value.Replace('O', '0').Replace('I', '1'), CultureInfo.InvariantCulture));
         }
 
-        var shortMatch = Regex.Match(normalized, @"^(?<day>[0-9OI]{2})/(?<month>[A-Z]{3})$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        var shortMatch = Regex.Match(normalized, @"^(?<day>[0-9OI]{2})[-/ ](?<month>[A-Z]{3})$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (shortMatch.Success)
         {
             var day = int.Parse(shortMatch.Groups["day"].Value.Replace('O', '0').Replace('I', '1'), CultureInfo.InvariantCulture);

@@ -378,7 +378,7 @@ public sealed class HsbcCreditCardStatementExtractor : PdfStatementExtractorBase
         }
 
         var beforeInstallment = rest[..installmentMatch.Index].Trim();
-        var amountTokens = Regex.Matches(beforeInstallment, @"\d[\d,\.\s]*\d");
+        var amountTokens = Regex.Matches(beforeInstallment, @"\d[\d,\.]*\d");
         // Fewer than three numbers before the counter means the row cannot be split into the three
         // amounts, so it is rejected.
         if (amountTokens.Count < 3)
@@ -554,14 +554,15 @@ public sealed class HsbcCreditCardStatementExtractor : PdfStatementExtractorBase
 
         return normalized switch
         {
+            "ENE" => "JAN",
             "SE" or "SEP" or "SET" => "SEP",
             "OT" or "OC" or "OCT" => "OCT",
             "MR" or "MAR" => "MAR",
-            "AP" or "APR" => "APR",
+            "AP" or "APR" or "ABR" => "APR",
             "JN" or "JUN" => "JUN",
             "JL" or "JUL" => "JUL",
-            "AG" or "AUG" => "AUG",
-            "DE" or "DEC" => "DEC",
+            "AG" or "AUG" or "AGO" => "AUG",
+            "DE" or "DEC" or "DIC" => "DEC",
             _ => normalized
         };
     }
@@ -573,7 +574,7 @@ public sealed class HsbcCreditCardStatementExtractor : PdfStatementExtractorBase
 
         // The last number-like run in the text is taken as the amount. Earlier numbers, such as
         // references or card digits, stay in the description.
-        var amountMatches = Regex.Matches(text, @"\d[\d\s,\.]*\d");
+        var amountMatches = Regex.Matches(text, @"\d[\d,\.]*\d");
         if (amountMatches.Count == 0)
         {
             return false;

@@ -158,7 +158,10 @@ public sealed class SantanderAccountStatementExtractor : PdfStatementExtractorBa
             if (normalized.StartsWith("TOTAL", StringComparison.OrdinalIgnoreCase))
                 break;
 
-            if (normalized.Contains("SALDO FINAL DEL PERIODO", StringComparison.OrdinalIgnoreCase))
+            // The previous period's closing balance (SALDO FINAL DEL PERIODO ANTERIOR) may open the
+            // table; only this period's closing balance ends it.
+            if (normalized.Contains("SALDO FINAL DEL PERIODO", StringComparison.OrdinalIgnoreCase) &&
+                !normalized.Contains("ANTERIOR", StringComparison.OrdinalIgnoreCase))
                 break;
 
             if (DateRegex.IsMatch(text))
@@ -274,7 +277,7 @@ public sealed class SantanderAccountStatementExtractor : PdfStatementExtractorBa
         var normalized = text.Replace("o", "0", StringComparison.OrdinalIgnoreCase);
         // A money token must start and end with a digit, so a trailing separator is excluded. Only
         // the last match is used, because balance and amount sit at the end of the cell.
-        var matches = Regex.Matches(normalized, @"[\d][\d\s,\.]*[\d]");
+        var matches = Regex.Matches(normalized, @"[\d][\d,\.]*[\d]");
 
         if (matches.Count == 0)
             throw new InvalidOperationException("No se encontró un monto válido en la línea: " + text);
