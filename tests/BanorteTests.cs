@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace Bank2Excel.Tests;
@@ -31,10 +32,10 @@ public class BanorteTests
             });
 
         // A culture with comma decimals, as on a machine set to Spanish (Spain), reads the same amounts.
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("es-ES");
         using var workbook = StatementPdf.Convert(pdf);
-        System.Globalization.CultureInfo.CurrentCulture = culture;
+        CultureInfo.CurrentCulture = culture;
 
         Assert.Equal(new[] { "CUENTA ENLACE PERSONAL 01234567", "INVERSION ENLACE PERSONAL 98765" },
             workbook.Worksheets.Select(sheet => sheet.Name));
