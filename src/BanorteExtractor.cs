@@ -293,7 +293,6 @@ namespace Bank2Excel
 
             using var document = PdfDocument.Open(pdfPath);
 
-            // ✅ STEP 1: collect data FIRST
             for (int i = 1; i <= document.NumberOfPages; i++)
             {
                 // Column bands are measured on each page, since the table can move between pages.
@@ -301,13 +300,10 @@ namespace Bank2Excel
 
                 var rows = GroupWordsIntoRows(words);
 
-                // 🔥 STEP 2: collect X positions
                 var candidateXs = CollectCandidateXPositions(rows);
 
-                // 🔥 STEP 3: cluster
                 var clusters = ClusterXPositions(candidateXs, 15);
 
-                // 🔥 STEP 4: detect columns
                 var cols = DetectColumns(clusters);
 
                 // Pages with fewer than four clusters are skipped entirely, including any rows
@@ -356,16 +352,16 @@ namespace Bank2Excel
                         }
                     }
 
-                    var cols2 = ExtractRowColumns(
+                    var rowColumns = ExtractRowColumns(
                         row,
                         dateMax,
                         descMax,
                         amountMax
                     );
 
-                    string dateText = cols2.date;
-                    string description = cols2.description;
-                    string balanceText = cols2.balance;
+                    string dateText = rowColumns.date;
+                    string description = rowColumns.description;
+                    string balanceText = rowColumns.balance;
 
                     // Rows with neither date nor description carry nothing to add to a block.
                     if (string.IsNullOrWhiteSpace(dateText) &&
@@ -408,7 +404,7 @@ namespace Bank2Excel
                             AccountName = accountName
                         };
                     }
-                    else if (ContainsHeader(rowText))//lets trace if a logo was persented within transactions
+                    else if (ContainsHeader(rowText))//lets trace if a logo was presented within transactions
                     {
                         // A header inside the page starts a new account; the open block is closed
                         // first so its rows keep the previous name.
@@ -419,23 +415,22 @@ namespace Bank2Excel
                         //close current transaction as we can change "accountName"
                         if (currentBlock != null)
                         {
-                            // 🔥 CLEANUP LAST ROW OF CURRENT BLOCK
                             if (currentBlock.Rows.Count >= 2)
                             {
-                                var prevRow = currentBlock.Rows.First();
+                                var firstRow = currentBlock.Rows.First();
                                 var lastRow = currentBlock.Rows.Last();
 
                                 // detect bank noise
                                 // compare X position instead of text
-                                var prevX = prevRow[0].BoundingBox.Left;
+                                var firstX = firstRow[0].BoundingBox.Left;
                                 var lastX = lastRow[0].BoundingBox.Left;
 
-                                if (lastX > prevX)
+                                if (lastX > firstX)
                                 {
                                     currentBlock.Rows.RemoveAt(currentBlock.Rows.Count - 1);
                                 }
                             }
-                            //lets keep the transactin
+                            //lets keep the transaction
                             transactionBlocks.Add(currentBlock);
                             currentBlock = null;
                         }
@@ -448,13 +443,11 @@ namespace Bank2Excel
                     }
                 }
 
-                // ✅ Save last block
                 if (currentBlock != null)
                 {
                     transactionBlocks.Add(currentBlock);
                 }
 
-                // ✅ Convert blocks → transactions
                 foreach (var block in transactionBlocks)
                 {
                     // Blocks found before any account name is known are dropped.
@@ -509,7 +502,7 @@ namespace Bank2Excel
 
                     var tx = ParseTransactionFromColumns(
                         dateText,
-                        fullDescription, // ✅ use full text
+                        fullDescription,
                         amountText,
                         balanceText
                     );
@@ -526,7 +519,6 @@ namespace Bank2Excel
 
             Console.WriteLine("Finish Extraction..");
 
-            // STEP 1: FIX AMOUNTS
             foreach (var account in accounts)
             {
                 // Runs once every page is read, since balances in one account may span pages.
@@ -766,7 +758,6 @@ namespace Bank2Excel
             {
                 buffer += text[i];
 
-                // ✅ Clean Banorte noise BEFORE parsing
                 var cleanedBuffer = CleanBanorteNoise(buffer);
 
                 // Detect start of next date chunk
@@ -782,10 +773,10 @@ namespace Bank2Excel
                         continue;
                     }
 
-                    var dd = ExtractLastDate(cleanedBuffer);
+                    var nextDate = ExtractLastDate(cleanedBuffer);
 
                     var txt = cleanedBuffer
-                        .Substring(0, cleanedBuffer.Length - dd.Length)
+                        .Substring(0, cleanedBuffer.Length - nextDate.Length)
                         .Trim();
 
                     // extra safety
@@ -801,7 +792,7 @@ namespace Bank2Excel
                     }
 
                     // The date that was just reached starts the next buffer.
-                    buffer = dd;
+                    buffer = nextDate;
                 }
                 else
                 {
@@ -998,7 +989,7 @@ namespace Bank2Excel
             }
             else
             {
-                // 🔥 take last value as balance
+                // take last value as balance
                 var balanceMatch = filtered[filtered.Count - 1];
                 balance = values[values.Count - 1];
 
@@ -1019,8 +1010,8 @@ namespace Bank2Excel
                 Description = desc,
                 Balance = balance,
                 Amount = amount,
-                Credit = null, // ❌ no yet, next process will be determined
-                Debit = null   // ❌ no yet, next process will be determined
+                Credit = null, // set later by ValidateAndFixAmounts
+                Debit = null   // set later by ValidateAndFixAmounts
             };
         }
     }
