@@ -235,7 +235,7 @@ public sealed class BbvaCheckingAccountStatementExtractor : PdfStatementExtracto
             // With three or more amounts the last two are taken as balance columns and dropped;
             // the rest are debit then credit. With fewer, every amount is a movement and the row
             // carries no stated balance.
-            var moneyTail = parsed.AmountTokens.Count >= 3
+            var movementAmounts = parsed.AmountTokens.Count >= 3
                 ? parsed.AmountTokens.Take(parsed.AmountTokens.Count - 2).ToList()
                 : parsed.AmountTokens.ToList();
 
@@ -245,16 +245,16 @@ public sealed class BbvaCheckingAccountStatementExtractor : PdfStatementExtracto
             if (parsed.AmountTokens.Count >= 3)
                 balance = ParseMoney(parsed.AmountTokens[^1]);
 
-            if (moneyTail.Count >= 2)
+            if (movementAmounts.Count >= 2)
             {
                 // A zero token becomes null, so "0.00 | 500.00" yields only a credit of 500.00 and
                 // the row still counts.
-                debit = ParseOptionalMoney(moneyTail[0]);
-                credit = ParseOptionalMoney(moneyTail[1]);
+                debit = ParseOptionalMoney(movementAmounts[0]);
+                credit = ParseOptionalMoney(movementAmounts[1]);
             }
-            else if (moneyTail.Count == 1)
+            else if (movementAmounts.Count == 1)
             {
-                var amount = ParseOptionalMoney(moneyTail[0]);
+                var amount = ParseOptionalMoney(movementAmounts[0]);
                 // A single amount has no column position, so its side is guessed from keywords in
                 // the description; anything without one is recorded as a debit.
                 if (LooksLikeCredit(description))
