@@ -209,19 +209,19 @@ public sealed class SantanderAccountStatementExtractor : PdfStatementExtractorBa
             .Trim();
         description = Regex.Replace(description, @"\s+", " ");
 
-        // Las dos últimas columnas de la fila son: [..., importe, saldo]
-        var movementColumns = firstRowParts.Length >= 2
+        // The row's last two cells are the amount and the balance: [..., amount, balance]
+        var amountToken = firstRowParts.Length >= 2
             ? ExtractLastMoneyToken(firstRowParts[^2])
             : null;
 
-        var balanceRow = firstRowParts[^1];
-        var balance = ParseMoney(ExtractLastMoneyToken(balanceRow));
+        var balanceCell = firstRowParts[^1];
+        var balance = ParseMoney(ExtractLastMoneyToken(balanceCell));
         // The credit or debit guess from keywords is temporary. ApplyRunningBalances replaces it
         // with the sign of the balance change.
         var isCredit = IsCreditDescription(description);
 
-        var amount = movementColumns != null
-            ? ParseMoney(movementColumns)
+        var amount = amountToken != null
+            ? ParseMoney(amountToken)
             : (decimal?)null;
 
         return new Transaction
@@ -339,8 +339,8 @@ public sealed class SantanderAccountStatementExtractor : PdfStatementExtractorBa
         if (firstTransaction?.Amount == null)
             return openingBalance;
 
-        // Si el saldo inicial deducido de la primera fila difiere a lo más en 1.00,
-        // se usa ese saldo deducido como inicio.
+        // When the opening balance worked out from the first row differs by at most 1.00, that
+        // worked-out balance is used as the start.
         var inferredOpeningBalance = firstTransaction.Credit != null
             ? firstTransaction.Balance - firstTransaction.Amount.Value
             : firstTransaction.Balance + firstTransaction.Amount.Value;
