@@ -61,8 +61,7 @@ public sealed class GenericBankStatementExtractor : PdfStatementExtractorBase
             || firstPageText.Contains("DESGLOSE", StringComparison.Ordinal)
             || firstPageText.Contains("DETALLE DE MOVIMIENTOS", StringComparison.Ordinal)
             || firstPageText.Contains("SALDO", StringComparison.Ordinal)
-            ? true
-            : rows.Any(row =>
+            || rows.Any(row =>
                 row.Contains("MOVIMIENTOS", StringComparison.Ordinal)
                 || row.Contains("DESGLOSE", StringComparison.Ordinal)
                 || row.Contains("SALDO", StringComparison.Ordinal)
